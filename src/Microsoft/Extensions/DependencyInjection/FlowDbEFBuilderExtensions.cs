@@ -14,6 +14,7 @@ namespace Microsoft.Extensions.DependencyInjection
             services.TryAddScoped(typeof(IFlowDbStore), typeof(FlowDbStore<>).MakeGenericType(contextType));
 
             //service
+            services.TryAddScoped<IRawSql, RawSql>();
             services.TryAddScoped<IFlowFormService, FlowFormService>();
         }
     }
