@@ -62,17 +62,19 @@ namespace Example
         }
 
         /// <summary>
-        /// the flow store's tables, one form table with its child table, and the form's flow type "PO"
+        /// the flow store's tables, one form table with its child table, and the form's flow type "PO" with its two tables
         /// </summary>
         public static async Task CreateTablesAsync(IServiceProvider services)
         {
             var db = services.GetRequiredService<IFlowDbStore>();
             db.Database.EnsureCreated();
             await db.Database.ExecuteSqlRawAsync(@"create table PurchaseOrder (Id varchar(40) primary key, Code varchar(40), Title nvarchar(100) not null,
-                status int, CreateTime datetimeoffset, CreateUser varchar(40), UpdateTime datetimeoffset, UpdateUser varchar(40))");
+                Amount decimal(18,2), status int, CreateTime datetimeoffset, CreateUser varchar(40), UpdateTime datetimeoffset, UpdateUser varchar(40))");
             await db.Database.ExecuteSqlRawAsync(@"create table PurchaseOrderLine (Id varchar(40) primary key, PurchaseOrderId varchar(40), Item nvarchar(100),
                 Quantity int, CreateTime datetimeoffset, CreateUser varchar(40), UpdateTime datetimeoffset, UpdateUser varchar(40))");
             db.Add(new FlowType { Id = "po", Code = "PO", PrimaryTableName = "PurchaseOrder", FormSourceType = FormSourceTypes.Self });
+            db.Add(new FormTableDefine { Id = "po-main", FlowTypeId = "po", TableName = "PurchaseOrder" });
+            db.Add(new FormTableDefine { Id = "po-line", FlowTypeId = "po", ParentFormTableDefineId = "po-main", TableName = "PurchaseOrderLine" });
             await db.SaveChangesAsync();
         }
 

@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Evrerel.Core.FormDB;
-using Evrerel.Core.Models;
 using Example;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Stubs;
@@ -46,9 +46,27 @@ namespace Tests
             Assert.Equal(saved.Item2, order.Value<string>("Id"));
             Assert.Equal("PO0001", order.Value<string>("Code"));
             Assert.Equal("alice", order.Value<string>("CreateUser"));
+            Assert.Equal(12345678.91m, order.Value<decimal>("Amount"));
             var lines = await Rows("select * from PurchaseOrderLine order by Item");
             Assert.Equal(new[] { "A3", "A4" }, lines.Select(l => l.Value<string>("Item")));
             Assert.All(lines, l => Assert.Equal(saved.Item2, l.Value<string>("PurchaseOrderId")));
+        }
+
+        [Fact]
+        public async Task SaveAsync_WritesOnlyTheTablesOfTheFormsType()
+        {
+            var db = _services.GetRequiredService<IFlowDbStore>();
+            await db.Database.ExecuteSqlRawAsync("create table Supplier (Id varchar(40) primary key, Name nvarchar(100))");
+
+            var saved = await Forms("alice").SaveAsync("PO", new
+            {
+                PurchaseOrder = new { Title = "Paper", Supplier = new[] { new { Name = "ACME" } } },
+                Supplier = new { Name = "ACME" }
+            });
+
+            Assert.True(saved.Item1);
+            Assert.Single(await Rows("select * from PurchaseOrder"));
+            Assert.Empty(await Rows("select * from Supplier"));
         }
 
         [Fact]
@@ -121,19 +139,19 @@ namespace Tests
             Assert.Null(await forms.GetFormDataAsync("", "PO", "Title"));
 
             var db = _services.GetRequiredService<IFlowDbStore>();
-            db.Add(new FormTableDefine { Id = "po-main", FlowTypeId = "po", QuerySql = "select Id, upper(Title) as Title from PurchaseOrder" });
+            db.FormTableDefines.Find("po-main").QuerySql = "select Id, upper(Title) as Title from PurchaseOrder";
             await db.SaveChangesAsync();
             Assert.Equal("PAPER", (await forms.GetFormDataAsync(id, "PO", "Title")).ToString());
         }
 
         private static object NewForm()
         {
-            var lines = new[]
+            var lines = new object[]
             {
                 new { PurchaseOrderId = "", Item = "A4", Quantity = 10 },
-                new { PurchaseOrderId = "", Item = "A3", Quantity = 2 }
+                new { Item = "A3", Quantity = 2 }
             };
-            return new { type = "PO", data = new { PurchaseOrder = new { Title = "Paper", PurchaseOrderLine = lines } } };
+            return new { type = "PO", data = new { PurchaseOrder = new { Title = "Paper", Amount = 12345678.91m, PurchaseOrderLine = lines } } };
         }
 
         private IFlowFormService Forms(string userId)

@@ -100,6 +100,7 @@ namespace Evrerel.Core.FormDB
 
                         List<string> editIdList = new List<string>();
                         var tableName = p.Name;
+                        if (!await IsFormTableAsync(formType, tableName)) continue;
                         var cols = await _sql.GetTableColumnNameAsync(tableName);
                         if (cols.Length > 0)
                         {
@@ -184,6 +185,10 @@ namespace Evrerel.Core.FormDB
                                     {
                                         fields.Add("Id", id);
                                     }
+                                    if (!fields.ContainsKey(parentIdCol) && cols.Contains(parentIdCol))
+                                    {
+                                        fields.Add(parentIdCol, parentId);
+                                    }
                                     if (!fields.ContainsKey("CreateTime"))
                                     {
                                         fields.Add("CreateTime", DateTimeOffset.Now);
@@ -211,6 +216,7 @@ namespace Evrerel.Core.FormDB
                     else if (p.Value.Type == JTokenType.Array) //children table
                     {
                         var tableName = p.Name;
+                        if (!await IsFormTableAsync(formType, tableName)) continue;
                         var cols = await _sql.GetTableColumnNameAsync(tableName);
                         List<string> editIdList = new List<string>();
                         if (cols.Length > 0)
@@ -284,6 +290,10 @@ namespace Evrerel.Core.FormDB
                                         {
                                             fields.Add("Id", id);
                                         }
+                                        if (!fields.ContainsKey(parentIdCol) && cols.Contains(parentIdCol))
+                                        {
+                                            fields.Add(parentIdCol, parentId);
+                                        }
                                         if (!fields.ContainsKey("CreateTime"))
                                         {
                                             fields.Add("CreateTime", DateTimeOffset.Now);
@@ -328,6 +338,16 @@ namespace Evrerel.Core.FormDB
             return result;
         }
 
+        /// <summary>
+        /// whether the table is the flow type's primary table or one of its form tables
+        /// </summary>
+        private async Task<bool> IsFormTableAsync(string formType, string tableName)
+        {
+            FlowType ft = await db.FlowTypes.FirstOrDefaultAsync(f => f.Code == formType);
+            return ft != null && (string.Equals(ft.PrimaryTableName, tableName, StringComparison.OrdinalIgnoreCase)
+                || await db.FormTableDefines.AnyAsync(f => f.FlowTypeId == ft.Id && f.TableName == tableName));
+        }
+
         private object ConvertToObject(JToken token)
         {
             if (token == null)
@@ -353,7 +373,7 @@ namespace Evrerel.Core.FormDB
                 case JTokenType.Undefined:
                     return null;
                 case JTokenType.Integer:
-                    return token.ToObject<int>();
+                    return token.ToObject<long>();
                 case JTokenType.Object:
                 case JTokenType.Constructor:
                 case JTokenType.Property:
@@ -361,7 +381,7 @@ namespace Evrerel.Core.FormDB
                 case JTokenType.Guid:
                     return token.ToObject<Guid>();
                 case JTokenType.Float:
-                    return token.ToObject<float>();
+                    return token.ToObject<decimal>();
                 case JTokenType.Date:
                 case JTokenType.TimeSpan:
                     return token.ToObject<DateTimeOffset>();

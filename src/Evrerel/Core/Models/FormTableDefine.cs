@@ -9,6 +9,8 @@ namespace Evrerel.Core.Models
 
         public string FlowTypeId { get; set; }
 
+        public string TableName { get; set; }
+
         /// <summary>
         /// null for the form's top table
         /// </summary>
