@@ -33,8 +33,7 @@ namespace Evrerel.Core.FormDB
 
         public async Task<bool> DeleteAsync(object form)
         {
-            JObject data;
-            data = JObject.FromObject(form);
+            var data = JObject.FromObject(form);
             var type = data.Value<string>("type");
             var id = data.Value<string>("formId");
             var tableName = (await db.FlowTypes.FirstOrDefaultAsync(f => f.Code == type))?.PrimaryTableName;
@@ -58,8 +57,7 @@ namespace Evrerel.Core.FormDB
         public async Task<Tuple<bool, string>> SaveAsync(object form)
         {
             var userId = User.GetUserId();
-            JObject formData;
-            formData = JObject.FromObject(form);
+            var formData = JObject.FromObject(form);
             var data = (JObject)formData["data"];
             var type = formData.Value<string>("type");
             return await SaveFormAsync(type, data, userId);
@@ -94,7 +92,6 @@ namespace Evrerel.Core.FormDB
             {
                 foreach (var p in data.Properties())
                 {
-                    var type = p.Value.Type;
                     if (p.Value.Type == JTokenType.Object)
                     {
 
@@ -392,7 +389,6 @@ namespace Evrerel.Core.FormDB
 
         public string GenerateCode(string ruleCode, string prefix = "", string middleFix = "")
         {
-            string id;
             var parms = new List<SqlParameter>();
             parms.Add(new SqlParameter("@i_code", ruleCode));
             parms.Add(new SqlParameter("@i_prefix", prefix));
@@ -401,8 +397,7 @@ namespace Evrerel.Core.FormDB
             o_param.Direction = ParameterDirection.Output;
             parms.Add(o_param);
             db.Database.ExecuteSqlRaw("exec GetNextSequence @i_code,@i_prefix,@i_middlefix,@o_code output", parms.ToArray());
-            id = o_param.Value == null ? "" : o_param.Value.ToString();
-            return id;
+            return o_param.Value == null ? "" : o_param.Value.ToString();
         }
 
 
