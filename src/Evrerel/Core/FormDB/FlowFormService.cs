@@ -39,9 +39,9 @@ namespace Evrerel.Core.FormDB
             var tableName = (await db.FlowTypes.FirstOrDefaultAsync(f => f.Code == type))?.PrimaryTableName;
             if (string.IsNullOrEmpty(tableName))
             {
-                throw (new Exception("Table Name is not defined."));
+                throw new Exception("Table Name is not defined.");
             }
-            //暫時不要刪除數據，只刪掉
+            //暫時不要刪除數據，只標記為已刪除
             var sql = $"update {tableName} set status=4 where Id=@Id";
             var delete = await db.Database.ExecuteSqlRawAsync(sql, new SqlParameter("@Id", id));
             if (delete > 0)
@@ -164,7 +164,7 @@ namespace Evrerel.Core.FormDB
                                     if (!fields.ContainsKey("Code") || fields["Code"] == null || fields["Code"].ToString() == "")
                                     {
                                         var code = (await GetFormDataAsync(id, formType, "Code"))?.ToString();
-                                        if (code == null || code.ToString() == "")
+                                        if (code == null || code == "")
                                         {
                                             fields["Code"] = GenerateCode("form_code", formType, "");
                                         }
