@@ -95,7 +95,6 @@ namespace Evrerel.Core.FormDB
                     if (p.Value.Type == JTokenType.Object)
                     {
 
-                        List<string> editIdList = new List<string>();
                         var tableName = p.Name;
                         if (!await IsFormTableAsync(formType, tableName)) continue;
                         var cols = await _sql.GetTableColumnNameAsync(tableName);
@@ -207,7 +206,6 @@ namespace Evrerel.Core.FormDB
                                     await _sql.InsertAsync(tableName, fields);
                                 }
                             }
-                            editIdList.Add(id);
                         }
                     }
                     else if (p.Value.Type == JTokenType.Array) //children table
